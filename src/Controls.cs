@@ -185,11 +185,11 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
     }
 
     /// <summary>
-    /// GetKey is true on every frame the key is held, not only the first.
+    /// GetKeyDown is true on the first frame of a press only, so Back goes one screen a press.
     /// </summary>
     void Update()
     {
-        if (Input.GetKey(KeyCode.Escape))
+        if (Input.GetKeyDown(KeyCode.Escape))
         {
             if (imagesCollectionGameObject.activeInHierarchy)
             {
@@ -225,6 +225,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
         yield return null;
 
         sharingPanel.SetActive(false);
+        coloringPanel.SetActive(true);
 
         // The ImageWorker must be the first child of worldCanvas, and it needs the numbers set
         // before LoadMyImage or NotLoadMyImage runs.

@@ -590,9 +590,8 @@ public class ImageWorker : MonoBehaviour
         int x = gridSize / 2 + pos.x < 0 ? (int)(pos.x + (gridSize / 2) - 1) : (int)(pos.x + (gridSize / 2));
         int y = gridSize / 2 + pos.y < 0 ? (int)(pos.y + (gridSize / 2) - 1) : (int)(pos.y + (gridSize / 2));
 
-        // Index 0 is refused by the strict check, so the bottom-left cell cannot be painted;
-        // coordinates out of the grid also fail here.
-        if ((0 < y * gridSize + x) && y * gridSize + x < texts.Length)
+        // Coordinates out of the grid fail here.
+        if ((0 <= y * gridSize + x) && y * gridSize + x < texts.Length)
         {
             if (imageInfo.cells[y][x].originalColorId != -1)
             {
