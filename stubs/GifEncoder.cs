@@ -1,5 +1,7 @@
 // Stand-in for the GIF encoder plug-in (GifEncoder.AnimatedGifEncoder): keeps each frame as it was added, with
-// the delay then in force, and writes them as one animated GIF with SixLabors.ImageSharp.
+// the delay then in force, and writes them as one animated GIF with SixLabors.ImageSharp; prints what it wrote
+// or cancelled.
+using System;
 using System.Collections.Generic;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Gif;
@@ -37,9 +39,14 @@ namespace GifEncoder
             }
             if (loop) gif.Metadata.GetGifMetadata().RepeatCount = 0;
             gif.SaveAsGif(path);
+            Console.WriteLine("GIF: wrote " + frames.Count + " frames to " + path);
             frames.Clear();
         }
 
-        public void Cancel() => frames.Clear();
+        public void Cancel()
+        {
+            Console.WriteLine("GIF: cancelled " + path);
+            frames.Clear();
+        }
     }
 }
