@@ -114,7 +114,7 @@ public class Scene
                 if (worker.gameObject.activeInHierarchy && worker.canTap) Engine.Call(() => worker.ColorPixelInPosition(new Vector3(Number(1), Number(2), 0f)));
                 else Console.WriteLine("There is no picture to tap.");
                 break;
-            case "key": Input.Press(Enum.Parse<KeyCode>(argument), 5); break;
+            case "key": Input.Press(Enum.Parse<KeyCode>(argument)); break;
             case "wait": Run(Number(1)); break;
             case "pause": Engine.Pause(true); break;
             case "resume": Engine.Pause(false); break;

@@ -273,19 +273,16 @@ namespace UnityEngine
     public static class Input
     {
         static KeyCode? key;
-        static int firstFrame, lastFrame;
+        static int downFrame;
 
-        /// <summary>Holds the key down from the next frame on, for this many frames.</summary>
-        public static void Press(KeyCode pressed, int frames)
+        /// <summary>The key goes down on the next frame.</summary>
+        public static void Press(KeyCode pressed)
         {
             key = pressed;
-            firstFrame = Time.frameCount + 1;
-            lastFrame = Time.frameCount + frames;
+            downFrame = Time.frameCount + 1;
         }
 
-        public static bool GetKey(KeyCode k) => key == k && Time.frameCount >= firstFrame && Time.frameCount <= lastFrame;
-
-        public static bool GetKeyDown(KeyCode k) => key == k && Time.frameCount == firstFrame;
+        public static bool GetKeyDown(KeyCode k) => key == k && Time.frameCount == downFrame;
     }
 
     public static class Mathf
@@ -348,8 +345,8 @@ namespace UnityEngine
             bool text = systemTypeInstance == typeof(TextAsset);
             string file = Path.Combine(Engine.resourcesPath, path + (text ? ".json" : ".png"));
             if (!File.Exists(file)) return null;
-            if (text) return new TextAsset { name = path, text = File.ReadAllText(file) };
-            var texture = new Texture2D(2, 2) { name = path };
+            if (text) return new TextAsset { text = File.ReadAllText(file) };
+            var texture = new Texture2D(2, 2);
             texture.LoadImage(File.ReadAllBytes(file));
             return texture;
         }
