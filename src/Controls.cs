@@ -366,7 +366,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
                             info.cells[j1 / s][j1 % s].currentColorId = -1;
                         }
                         else
-                        if (colSet1[j1].a == 255 && colSet1[j1].r != c.r && colSet1[j1].g != c.g && colSet1[j1].b != c.b)
+                        if (colSet1[j1].a == 255 && (colSet1[j1].r != c.r || colSet1[j1].g != c.g || colSet1[j1].b != c.b))
                         {
                             info.cells[j1 / s][j1 % s].currentColorId = TryAddColor(colSet1[j1]);
                         }

@@ -32,10 +32,11 @@ public class JobTests : GameTest
         old[1] = new Color32(200, 0, 0, 200);       // not opaque: not painted
         old[2] = Red;                               // red on a blue cell
         old[3] = Red;                               // on a transparent template pixel
+        old[5] = new Color32(127, 0, 0, 255);       // one channel as the grey's: painted
         WritePng(File0("a1.png"), old);
         Launch();
         var cells = Save(1).cells;
-        Assert.Equal(new[] { -1, -1, 0, -1, 0, 1 }, new[] { cells[0][0], cells[0][1], cells[0][2], cells[0][3], cells[1][0], cells[1][2] }.Select(c => c.currentColorId));
+        Assert.Equal(new[] { -1, -1, 0, -1, 0, 2, 1 }, new[] { cells[0][0], cells[0][1], cells[0][2], cells[0][3], cells[1][0], cells[1][1], cells[1][2] }.Select(c => c.currentColorId));
         Assert.Equal(new[] { 0, 1, -1 }, new[] { cells[0][0], cells[0][2], cells[0][3] }.Select(c => c.originalColorId));
         Assert.Equal(10, Save(1).coloringQueue.Count);
         Assert.Equal(2, PlayerPrefs.GetInt("version"));
