@@ -591,7 +591,7 @@ public class ImageWorker : MonoBehaviour
         int y = gridSize / 2 + pos.y < 0 ? (int)(pos.y + (gridSize / 2) - 1) : (int)(pos.y + (gridSize / 2));
 
         // Coordinates out of the grid fail here.
-        if ((0 <= y * gridSize + x) && y * gridSize + x < texts.Length)
+        if (0 <= x && x < gridSize && 0 <= y && y < gridSize)
         {
             if (imageInfo.cells[y][x].originalColorId != -1)
             {

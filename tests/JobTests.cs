@@ -143,7 +143,7 @@ public class JobTests : GameTest
     public void Tap_PaintsRightOpaqueWrongTranslucentAndRecordsIt()
     {
         Launch();
-        Do("OnCollectionButtonClicked 1", "preview 0", "color 0", Tap(0, 0), Tap(2, 0), "tap 0.5 -2.5", "tap 0.5 2.5");
+        Do("OnCollectionButtonClicked 1", "preview 0", "color 0", Tap(0, 0), Tap(2, 0), "tap 0.5 -2.5", "tap 0.5 2.5", "tap -2.5 0.5", "tap 2.5 0.5");
         Assert.Equal(new[] { Red, new Color32(200, 0, 0, 200) }, new[] { Pixel(0, 0), Pixel(2, 0) });
         Assert.Equal(new[] { (0, -1, 0), (2, -1, 0) }, Info.coloringQueue.Select(c => (c.id, c.color1, c.color2)));
     }
