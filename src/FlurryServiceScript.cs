@@ -20,6 +20,7 @@ public class FlurryServiceScript : MonoBehaviour
         else if (instance != this)
         {
             Destroy(gameObject);
+            return;
         }
 
         FlurryAgent.Instance.onStartSession(FLURRY_API);
