@@ -71,7 +71,7 @@ public class RateUsPanel : MonoBehaviour
         // in the device's culture format.
         PlayerPrefs.SetInt("rate", 3);
         PlayerPrefs.SetString("rateDate", new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, 18, 10, 0).AddDays(1).ToString());
-        thanks.DOFade(0, 2f).OnComplete(delegate
+        rate.DOFade(0, 2f).OnComplete(delegate
         {
             gameObject.SetActive(false);
         });
