@@ -523,7 +523,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
 
 
                 BinaryFormatter bf2 = new BinaryFormatter();
-                FileStream file2 = new FileStream(Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + i.ToString() + ".txt", FileMode.Open, FileAccess.Read);
+                using FileStream file2 = new FileStream(Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + i.ToString() + ".txt", FileMode.Open, FileAccess.Read);
 
                 ImageInfo info = (ImageInfo)bf2.Deserialize(file2);
 

@@ -233,7 +233,7 @@ public class ImageWorker : MonoBehaviour
         BinaryFormatter binaryFormatter = new BinaryFormatter();
         // Same path as SaveImage, built from collection and image number with "b" between them;
         // throws if no save exists.
-        FileStream fileStream = new FileStream(UnityEngine.Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Open, FileAccess.Read);
+        using FileStream fileStream = new FileStream(UnityEngine.Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Open, FileAccess.Read);
         imageInfo = (ImageInfo)binaryFormatter.Deserialize(fileStream);
         // Saves written without a queue get an empty one so undo and replay can rely on it.
         if (imageInfo.coloringQueue == null)
