@@ -575,10 +575,10 @@ public class ImageWorker : MonoBehaviour
             }
             textureWork.Apply();
             imageInfo.cells[y][x].currentColorId = imageInfo.coloringQueue[imageInfo.coloringQueue.Count - 1].color1;
-            // The cell is reverted before the completion check, and the queue entry is removed
-            // only after it.
-            CompareImages();
+            // The cell is reverted and its queue entry removed before the completion check, so a
+            // save it writes holds no undone entry.
             imageInfo.coloringQueue.RemoveAt(imageInfo.coloringQueue.Count - 1);
+            CompareImages();
         }
     }
 
