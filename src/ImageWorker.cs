@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using Tweener = DG.Tweening.Tweener;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -34,7 +33,7 @@ public class ImageWorker : MonoBehaviour
 
     private Text[] texts;
 
-    float timeDelay = 0.033333335f;
+    float timeDelay = 1f / 30f;
 
     private List<Color32> colors;
 
@@ -118,7 +117,7 @@ public class ImageWorker : MonoBehaviour
                     imageInfo.cells[gridSize - 1 - h][w].currentColorId = -1;
                 }
                 texts[num].text = imageInfo.cells[gridSize - 1 - h][w].originalColorId.ToString();
-                if (color.a < (int)alphaEdge)
+                if (color.a < alphaEdge)
                 {
                     text.color = Color.clear;
                 }
@@ -173,11 +172,11 @@ public class ImageWorker : MonoBehaviour
         Material material = new Material(quadPrefab.GetComponent<MeshRenderer>().material);
         material.shader = Shader.Find("Unlit/Transparent");
         material.SetTexture("_MainTex", textureWork);
-        meshRenderer.transform.localScale = new Vector3((float)gridSize, (float)gridSize, 1f);
-        gridFrames.material.SetTextureScale("_MainTex", new Vector2((float)gridSize, (float)gridSize));
-        gridFrames.transform.localScale = new Vector3((float)gridSize, (float)gridSize, 1f);
-        gameObject.GetComponent<RectTransform>().sizeDelta = new Vector2((float)gridSize, (float)gridSize);
-        quadPrefab.transform.localScale = new Vector3((float)gridSize, (float)gridSize, (float)gridSize);
+        meshRenderer.transform.localScale = new Vector3(gridSize, gridSize, 1f);
+        gridFrames.material.SetTextureScale("_MainTex", new Vector2(gridSize, gridSize));
+        gridFrames.transform.localScale = new Vector3(gridSize, gridSize, 1f);
+        gameObject.GetComponent<RectTransform>().sizeDelta = new Vector2(gridSize, gridSize);
+        quadPrefab.transform.localScale = new Vector3(gridSize, gridSize, gridSize);
         imageForColoring = Instantiate(quadPrefab);
         imageForColoring.transform.position = new Vector3(0f, 0f, 1f);
         imageForColoring.GetComponent<MeshRenderer>().material = material;
@@ -233,7 +232,7 @@ public class ImageWorker : MonoBehaviour
         BinaryFormatter binaryFormatter = new BinaryFormatter();
         // Same path as SaveImage, built from collection and image number with "b" between them;
         // throws if no save exists.
-        using FileStream fileStream = new FileStream(UnityEngine.Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Open, FileAccess.Read);
+        using FileStream fileStream = new FileStream(Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Open, FileAccess.Read);
         imageInfo = (ImageInfo)binaryFormatter.Deserialize(fileStream);
         // Saves written without a queue get an empty one so undo and replay can rely on it.
         if (imageInfo.coloringQueue == null)
@@ -254,7 +253,7 @@ public class ImageWorker : MonoBehaviour
         BinaryFormatter binaryFormatter = new BinaryFormatter();
         MemoryStream memoryStream = new MemoryStream();
         binaryFormatter.Serialize(memoryStream, imageInfo);
-        FileStream fileStream = new FileStream(UnityEngine.Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Create, FileAccess.Write);
+        FileStream fileStream = new FileStream(Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + currentImageNumber.ToString() + ".txt", FileMode.Create, FileAccess.Write);
         memoryStream.WriteTo(fileStream);
         fileStream.Close();
         memoryStream.Close();
@@ -318,7 +317,7 @@ public class ImageWorker : MonoBehaviour
 
     public void SaveImageSharing()
     {
-        File.WriteAllBytes(UnityEngine.Application.persistentDataPath + "/image" + currentCollection.ToString() + "a" + currentImageNumber.ToString() + "share.png", ExpandTexture(textureWork, 1024).EncodeToPNG());
+        File.WriteAllBytes(Application.persistentDataPath + "/image" + currentCollection.ToString() + "a" + currentImageNumber.ToString() + "share.png", ExpandTexture(textureWork, 1024).EncodeToPNG());
         ChangeColor(true);
     }
 
@@ -623,7 +622,7 @@ public class ImageWorker : MonoBehaviour
         {
             // Colours closer than 2*eps on each channel share one palette entry; the first match
             // found wins.
-            if (Mathf.Abs((int)(c.r - curColor.r)) < this.eps * 2 && Mathf.Abs((int)(c.g - curColor.g)) < this.eps * 2 && Mathf.Abs((int)(c.b - curColor.b)) < this.eps * 2)
+            if (Mathf.Abs(c.r - curColor.r) < eps * 2 && Mathf.Abs(c.g - curColor.g) < eps * 2 && Mathf.Abs(c.b - curColor.b) < eps * 2)
             {
                 return num;
             }
