@@ -65,7 +65,7 @@ public class ImageWorker : MonoBehaviour
 
     private Texture2D tempTexture;
 
-    private int scale1;
+    private int scale;
 
     private void OnEnable()
     {
@@ -96,27 +96,27 @@ public class ImageWorker : MonoBehaviour
             {
                 // Row h counts from the top of the grid, so the index flips it: with gridSize 4, h
                 // 0 and w 1 give (4-1-0)*4+1 = 13, the pixel row texture data stores last.
-                int num = (gridSize - 1 - h) * gridSize + w;
+                int pixelIndex = (gridSize - 1 - h) * gridSize + w;
                 Text text = Instantiate(textPrefab, gridParent.transform).GetComponent<Text>();
 
-                texts[num] = text;
+                texts[pixelIndex] = text;
 
-                Color32 color = pixels[num];
-                int a = -1;
+                Color32 color = pixels[pixelIndex];
+                int colorId = -1;
                 // Pixels below alphaEdge stay uncoloured with id -1 and get no palette entry;
                 // their number text is hidden further down.
                 if (color.a >= alphaEdge)
                 {
                     // The palette is rebuilt in the same scan order every time, so saved colour
                     // ids keep pointing at the same entries after a reload.
-                    a = TryAddColor(color);
+                    colorId = TryAddColor(color);
                 }
                 if (!hasSavedInfo)
                 {
-                    imageInfo.cells[gridSize - 1 - h][w].originalColorId = a;
+                    imageInfo.cells[gridSize - 1 - h][w].originalColorId = colorId;
                     imageInfo.cells[gridSize - 1 - h][w].currentColorId = -1;
                 }
-                texts[num].text = imageInfo.cells[gridSize - 1 - h][w].originalColorId.ToString();
+                texts[pixelIndex].text = imageInfo.cells[gridSize - 1 - h][w].originalColorId.ToString();
                 if (color.a < alphaEdge)
                 {
                     text.color = Color.clear;
@@ -129,43 +129,43 @@ public class ImageWorker : MonoBehaviour
             InstantiatePalletCell(g);
         }
         textureWork = new Texture2D(texture.width, texture.height);
-        Color32[] pixels2 = new Color32[gridSize * gridSize];
+        Color32[] workPixels = new Color32[gridSize * gridSize];
         if (!hasSavedInfo)
         {
-            for (int x = 0; x < pixels2.Length; x++)
+            for (int x = 0; x < workPixels.Length; x++)
             {
                 if (pixels[x].a >= alphaEdge)
                 {
                     gray = 150;
-                    pixels2[x] = new Color32(gray, gray, gray, 200);
+                    workPixels[x] = new Color32(gray, gray, gray, 200);
                 }
                 else
                 {
-                    pixels2[x] = Color.clear;
+                    workPixels[x] = Color.clear;
                 }
             }
         }
         else
         {
-            for (int h2 = 0; h2 < gridSize; h2++)
+            for (int h = 0; h < gridSize; h++)
             {
-                for (int w2 = 0; w2 < gridSize; w2++)
+                for (int w = 0; w < gridSize; w++)
                 {
-                    int num2 = (gridSize - 1 - h2) * gridSize + w2;
+                    int pixelIndex = (gridSize - 1 - h) * gridSize + w;
                     // A saved id past the palette end is drawn grey instead of indexing past the
                     // colour list.
-                    if (imageInfo.cells[gridSize - 1 - h2][w2].currentColorId == -1 || imageInfo.cells[gridSize - 1 - h2][w2].currentColorId >= imageInfo.colors.Count)
+                    if (imageInfo.cells[gridSize - 1 - h][w].currentColorId == -1 || imageInfo.cells[gridSize - 1 - h][w].currentColorId >= imageInfo.colors.Count)
                     {
-                        pixels2[num2] = new Color32(gray, gray, gray, 200);
+                        workPixels[pixelIndex] = new Color32(gray, gray, gray, 200);
                     }
                     else
                     {
-                        pixels2[num2] = colors[imageInfo.cells[gridSize - 1 - h2][w2].currentColorId];
+                        workPixels[pixelIndex] = colors[imageInfo.cells[gridSize - 1 - h][w].currentColorId];
                     }
                 }
             }
         }
-        textureWork.SetPixels32(pixels2);
+        textureWork.SetPixels32(workPixels);
         textureWork.filterMode = FilterMode.Point;
         textureWork.Apply();
         // The material is copied so the new texture does not change the prefab's shared material.
@@ -282,17 +282,17 @@ public class ImageWorker : MonoBehaviour
                 }
             }
         }
-        // Whole-number upscale factor: a 32-wide texture at referenceSize 1024 gives scale1 32 and
-        // a 1024x1024 result; scale1 is kept for the replay.
-        scale1 = Mathf.RoundToInt(referenceSize / (float)t.width);
-        Texture2D resultTexture = new Texture2D(t.width * scale1, t.height * scale1);
+        // Whole-number upscale factor: a 32-wide texture at referenceSize 1024 gives scale 32 and
+        // a 1024x1024 result; scale is kept for the replay.
+        scale = Mathf.RoundToInt(referenceSize / (float)t.width);
+        Texture2D resultTexture = new Texture2D(t.width * scale, t.height * scale);
         Color32[] resultPixels = resultTexture.GetPixels32();
-        for (int i = 0; i < scale1 * (t.height); i++)
+        for (int i = 0; i < scale * (t.height); i++)
         {
-            for (int j = 0; j < scale1 * (t.width); j++)
+            for (int j = 0; j < scale * (t.width); j++)
             {
-                // Nearest-neighbour copy, each source pixel filling a scale1 x scale1 block.
-                resultPixels[i * scale1 * t.width + j] = pixels[(i / scale1) * t.width + j / scale1];
+                // Nearest-neighbour copy, each source pixel filling a scale x scale block.
+                resultPixels[i * scale * t.width + j] = pixels[(i / scale) * t.width + j / scale];
             }
         }
         resultTexture.SetPixels32(resultPixels);
@@ -302,16 +302,16 @@ public class ImageWorker : MonoBehaviour
 
     private void ChangeScaledTextureBlockPixels(Texture2D tex, int scale, int x, int y, Color32 color)
     {
-        Color32[] pixels2 = tex.GetPixels32();
+        Color32[] pixels = tex.GetPixels32();
         // The caller passes x and y swapped from texture axes, so j walks rows and i columns here.
         for (int i = y * scale; i < scale * (y + 1); i++)
         {
             for (int j = x * scale; j < scale * (x + 1); j++)
             {
-                pixels2[j * tex.width + i] = color;
+                pixels[j * tex.width + i] = color;
             }
         }
-        tex.SetPixels32(pixels2);
+        tex.SetPixels32(pixels);
         tex.Apply();
     }
 
@@ -497,7 +497,7 @@ public class ImageWorker : MonoBehaviour
                             Color color = colors[pixelChange.color2];
                             // Cell ids are y*gridSize+x, so id / gridSize is the row and id %
                             // gridSize the column.
-                            ChangeScaledTextureBlockPixels(tempTexture, scale1, pixelChange.id / gridSize, pixelChange.id % gridSize, color);
+                            ChangeScaledTextureBlockPixels(tempTexture, scale, pixelChange.id / gridSize, pixelChange.id % gridSize, color);
                             tex2d.SetPixel(pixelChange.id % gridSize, pixelChange.id / gridSize, color);
                         }
                     }
@@ -543,9 +543,9 @@ public class ImageWorker : MonoBehaviour
     {
         if (imageInfo.coloringQueue.Count > 0)
         {
-            int num = imageInfo.coloringQueue[imageInfo.coloringQueue.Count - 1].id;
-            int x = num % gridSize;
-            int y = num / gridSize;
+            int id = imageInfo.coloringQueue[imageInfo.coloringQueue.Count - 1].id;
+            int x = id % gridSize;
+            int y = id / gridSize;
             // color1 is the cell's colour before the paint; -1 means it was unpainted, so the grey
             // base comes back with the highlight it would have.
             if (imageInfo.coloringQueue[imageInfo.coloringQueue.Count - 1].color1 == -1)
@@ -617,16 +617,16 @@ public class ImageWorker : MonoBehaviour
 
     private int TryAddColor(Color32 curColor)
     {
-        int num = 0;
+        int index = 0;
         foreach (Color32 c in colors)
         {
             // Colours closer than 2*eps on each channel share one palette entry; the first match
             // found wins.
             if (Mathf.Abs(c.r - curColor.r) < eps * 2 && Mathf.Abs(c.g - curColor.g) < eps * 2 && Mathf.Abs(c.b - curColor.b) < eps * 2)
             {
-                return num;
+                return index;
             }
-            num++;
+            index++;
         }
         // Palette entries are stored opaque, whatever the source alpha was.
         curColor.a = 255;
