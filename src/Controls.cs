@@ -79,7 +79,9 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
         // The upgrades are separate ifs, not else-if, so a version 0 save gets both steps in one
         // launch. With no save files, the loops find nothing and only the version number advances.
         if (PlayerPrefs.GetInt("version", 0) == 0)
-        {            ReSaveImagesToInfo();            PlayerPrefs.SetInt("version", 1);
+        {
+            ReSaveImagesToInfo();
+            PlayerPrefs.SetInt("version", 1);
 
         }
         if (PlayerPrefs.GetInt("version", 0) == 1)
@@ -293,7 +295,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
             }
             i++;
         }
-        // 2 - change alpha
+        // Change alpha
         curColor.a = 255;
         colors.Add(curColor);
         return colors.Count - 1;
@@ -501,8 +503,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
 
             if (File.Exists(Application.persistentDataPath + "/image" + currentCollection.ToString() + "b" + i.ToString() + ".txt"))
             {
-                Texture2D tex = new Texture2D(2, 2);
-                tex = (Resources.Load(collections.collections[num - 1].picturePath[i].ToString(), typeof(Texture2D))) as Texture2D;
+                Texture2D tex = Resources.Load(collections.collections[num - 1].picturePath[i].ToString(), typeof(Texture2D)) as Texture2D;
 
                 Texture2D tex2 = new Texture2D(tex.width, tex.height);
                 tex2.filterMode = FilterMode.Point;
@@ -556,8 +557,7 @@ public class Controls : MonoBehaviour, IRewardedVideoAdListener
             }
             else
             {
-                Texture2D tex = new Texture2D(2, 2);
-                tex = (Resources.Load(collections.collections[num - 1].picturePath[i].ToString(), typeof(Texture2D))) as Texture2D;
+                Texture2D tex = Resources.Load(collections.collections[num - 1].picturePath[i].ToString(), typeof(Texture2D)) as Texture2D;
 
                 Texture2D tex2 = new Texture2D(tex.width, tex.height);
                 tex2.filterMode = FilterMode.Point;
