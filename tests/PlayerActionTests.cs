@@ -8,8 +8,8 @@ using SixLabors.ImageSharp.PixelFormats;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One test for each job in JOBS.md, in its order, with the rules that the job rests on.</summary>
-public class JobTests : GameTest
+/// <summary>One test for each thing a player can do, with the rules that it rests on.</summary>
+public class PlayerActionTests : GameTest
 {
     [Fact]
     public void Launch_CountsLaunchesLoadsCollectionsAndStartsServices()
